@@ -92,7 +92,7 @@ public sealed record CameraConnectionResult(bool Success, string Message, string
 /// Preview is null when no bitmap is available. It is a Bitmap, so whoever receives it holds a GDI+
 /// resource.
 /// </summary>
-public sealed record CaptureResult(bool Success, string FilePath, string Message, Bitmap? Preview);
+public sealed record CaptureResult(bool Success, string FilePath, string Message, Bitmap? Preview = null);
 
 /// <summary>
 /// RawFilePath defaults to an empty string when there is no separate raw file.
@@ -122,6 +122,11 @@ internal static class CanonEdsdkNative
     public const uint kEdsEvfOutputDevice_PC = 2;
     public const uint kEdsRecord_Stop = 0;
     public const uint kEdsRecord_Start = 4;
+
+    public enum EdsError : uint
+    {
+        EDS_ERR_OK = 0x00000000,
+    }
 
     /// <summary>
     /// Field order and sizes must match the native struct exactly, because the marshaler copies it

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Text;
+using nint = System.IntPtr;
 
 namespace Photobooth.Services;
 
