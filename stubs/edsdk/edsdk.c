@@ -105,11 +105,18 @@ static time_t recording_started;
 
 static int is(void *ref, int kind) { return ref != NULL && ((object *)ref)->kind == kind; }
 
+/* Where the property's value is kept, or property_count when the camera has none yet. */
+static int property_index(uint32_t id)
+{
+    int i = 0;
+    while (i < property_count && property_ids[i] != id) i++;
+    return i;
+}
+
 static uint32_t property(uint32_t id)
 {
-    for (int i = 0; i < property_count; i++)
-        if (property_ids[i] == id) return property_values[i];
-    return 0;
+    int i = property_index(id);
+    return i < property_count ? property_values[i] : 0;
 }
 
 static int append(stream *s, const unsigned char *data, size_t length)
@@ -184,11 +191,12 @@ static item *new_item(const char *prefix, const char *extension, int frames)
     return it;
 }
 
+uint32_t EdsRelease(void *ref);
+
 static void queue_event(uint32_t event, item *it)
 {
     if (queued_count == MAX_EVENTS) {
-        free(it->data);
-        free(it);
+        EdsRelease(it);
         return;
     }
     queued_events[queued_count] = event;
@@ -201,10 +209,8 @@ uint32_t EdsInitializeSDK(void) { return ERR_OK; }
 uint32_t EdsTerminateSDK(void)
 {
     pthread_mutex_lock(&lock);
-    for (int i = 0; i < queued_count; i++) {
-        free(queued_items[i]->data);
-        free(queued_items[i]);
-    }
+    for (int i = 0; i < queued_count; i++)
+        EdsRelease(queued_items[i]);
     queued_count = 0;
     handler = NULL;
     session_open = 0;
@@ -349,8 +355,7 @@ uint32_t EdsSetPropertyData(void *ref, uint32_t id, int32_t param, int32_t size,
         else error = ERR_MEMORY;
     }
 
-    int i = 0;
-    while (i < property_count && property_ids[i] != id) i++;
+    int i = property_index(id);
     if (error == ERR_OK && i < MAX_PROPERTIES) {
         property_ids[i] = id;
         property_values[i] = *value;
@@ -369,11 +374,11 @@ uint32_t EdsGetPropertyData(void *ref, uint32_t id, int32_t param, int32_t size,
     if (size != sizeof(uint32_t) || value == NULL) return ERR_INVALID_PARAMETER;
 
     pthread_mutex_lock(&lock);
-    for (int i = 0; i < property_count; i++)
-        if (property_ids[i] == id) {
-            *value = property_values[i];
-            error = ERR_OK;
-        }
+    int i = property_index(id);
+    if (i < property_count) {
+        *value = property_values[i];
+        error = ERR_OK;
+    }
     pthread_mutex_unlock(&lock);
     return error;
 }
