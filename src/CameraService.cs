@@ -110,7 +110,7 @@ internal static class CanonEdsdkNative
     public const uint kEdsObjectEvent_All = 0x00000200;
     public const uint kEdsObjectEvent_DirItemCreated = 0x00000204;
     public const uint kEdsObjectEvent_DirItemRequestTransfer = 0x00000208;
-    public const uint kEdsFileCreateDisposition_CreateAlways = 2;
+    public const uint kEdsFileCreateDisposition_CreateAlways = 1;
     public const uint kEdsAccess_ReadWrite = 0x00000002;
     public const uint kEdsPropID_SaveTo = 0x0000000B;
     public const uint kEdsPropID_Record = 0x00000510;

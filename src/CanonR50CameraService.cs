@@ -409,10 +409,10 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         }
 
         // The download happens inside HandleObjectEvent, which only runs when EdsGetEvent is
-        // pumped. The loop therefore polls every 120 ms for up to 25 s and does not simply await
-        // the task.
+        // pumped. The loop therefore polls every 120 ms for up to 25 s, or until cancelled, and
+        // does not simply await the task.
         DateTime timeoutAt = DateTime.UtcNow.AddSeconds(25);
-        while (!tcs.Task.IsCompleted && DateTime.UtcNow < timeoutAt)
+        while (!tcs.Task.IsCompleted && DateTime.UtcNow < timeoutAt && !cancellationToken.IsCancellationRequested)
         {
             CanonEdsdkNative.EdsGetEvent();
             Task completed = await Task.WhenAny(tcs.Task, Task.Delay(120, cancellationToken));
@@ -427,10 +427,11 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             return await tcs.Task;
         }
 
-        // On timeout the pending request is cleared, so a late item event is released without
-        // being saved. A rendered status image is saved in its place, and the result still reports
-        // success with that image's path.
+        // On timeout or cancel the pending request is cleared, so a late item event is released
+        // without being saved. A cancel then throws; on timeout a rendered status image is saved in
+        // its place, and the result still reports success with that image's path.
         ClearPendingCapture();
+        cancellationToken.ThrowIfCancellationRequested();
         Bitmap fallback = RenderStatusFrame("Canon shutter triggered", "รอ event ดาวน์โหลดภาพเกิน 25 วินาที");
         string fallbackPath = Path.Combine(outputDirectory, $"ACT-{actNumber}-CANON-COMMAND-{DateTime.Now:yyyyMMdd-HHmmss}.jpg");
         fallback.Save(fallbackPath, ImageFormat.Jpeg);

@@ -17,11 +17,16 @@ public class CameraTests
     [DllImport("EDSDK.dll")]
     private static extern uint EdsGetPropertyData(nint inRef, uint inPropertyID, int inParam, int inPropertySize, out uint outPropertyData);
 
-    private static uint CameraProperty(uint propertyId)
+    private static nint StandInCamera()
     {
         CanonEdsdkNative.EdsGetCameraList(out nint list);
         CanonEdsdkNative.EdsGetChildAtIndex(list, 0, out nint camera);
-        Assert.Equal(0u, EdsGetPropertyData(camera, propertyId, 0, sizeof(uint), out uint value));
+        return camera;
+    }
+
+    private static uint CameraProperty(uint propertyId)
+    {
+        Assert.Equal(0u, EdsGetPropertyData(StandInCamera(), propertyId, 0, sizeof(uint), out uint value));
         return value;
     }
 
@@ -113,6 +118,12 @@ public class CameraTests
         }
         Assert.NotNull(result.Preview);
         Assert.Equal(new Size(320, 220), result.Preview!.Size);
+
+        // With SaveTo=Camera the still stays on the card, so only the cancel ends the wait.
+        uint saveToCamera = 1;
+        CanonEdsdkNative.EdsSetPropertyData(StandInCamera(), 0x0B, 0, sizeof(uint), ref saveToCamera);
+        using CancellationTokenSource cancel = new(TimeSpan.FromMilliseconds(300));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => camera.CaptureAsync(folder, 4, cancel.Token));
     }
 
     [Fact]
