@@ -123,11 +123,6 @@ internal static class CanonEdsdkNative
     public const uint kEdsRecord_Stop = 0;
     public const uint kEdsRecord_Start = 4;
 
-    public enum EdsError : uint
-    {
-        EDS_ERR_OK = 0x00000000,
-    }
-
     /// <summary>
     /// Field order and sizes must match the native struct exactly, because the marshaler copies it
     /// sequentially. Reordering the fields corrupts every value after the change.

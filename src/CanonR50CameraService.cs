@@ -206,7 +206,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         {
             uint error = CanonEdsdkNative.EdsInitializeSDK();
             details.AppendLine(EdsdkError.Step("EdsInitializeSDK", error));
-            if (error != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (error != CanonEdsdkNative.EDS_ERR_OK)
             {
                 return Task.FromResult(new CameraConnectionResult(
                     false,
@@ -219,7 +219,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             _sdkInitialized = true;
             error = CanonEdsdkNative.EdsGetCameraList(out nint cameraList);
             details.AppendLine(EdsdkError.Step("EdsGetCameraList", error));
-            if (error != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (error != CanonEdsdkNative.EDS_ERR_OK)
             {
                 return Task.FromResult(new CameraConnectionResult(
                     false,
@@ -234,7 +234,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                 details.AppendLine($"Camera count: {count}");
                 // A successful call that finds no camera is treated like a failure and adds the
                 // troubleshooting text.
-                if (error != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK || count == 0)
+                if (error != CanonEdsdkNative.EDS_ERR_OK || count == 0)
                 {
                     details.AppendLine();
                     details.AppendLine(EdsdkError.TroubleshootingText());
@@ -243,7 +243,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
 
                 error = CanonEdsdkNative.EdsGetChildAtIndex(cameraList, 0, out _cameraRef);
                 details.AppendLine(EdsdkError.Step("EdsGetChildAtIndex", error));
-                if (error != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK || _cameraRef == nint.Zero)
+                if (error != CanonEdsdkNative.EDS_ERR_OK || _cameraRef == nint.Zero)
                 {
                     return Task.FromResult(new CameraConnectionResult(false, "พบกล้อง Canon แต่เปิด device reference ไม่ได้", details.ToString()));
                 }
@@ -252,7 +252,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                 details.AppendLine(EdsdkError.Step("EdsGetDeviceInfo", error));
                 // Device info is used only for the log, so a failure here does not stop the
                 // connection.
-                if (error == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                if (error == CanonEdsdkNative.EDS_ERR_OK)
                 {
                     details.AppendLine($"Device: {deviceInfo.SzDeviceDescription}");
                     details.AppendLine($"Port: {deviceInfo.SzPortName}");
@@ -260,7 +260,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
 
                 error = CanonEdsdkNative.EdsOpenSession(_cameraRef);
                 details.AppendLine(EdsdkError.Step("EdsOpenSession", error));
-                if (error != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                if (error != CanonEdsdkNative.EDS_ERR_OK)
                 {
                     details.AppendLine();
                     details.AppendLine("ถ้า EDS_ERR_DEVICE_BUSY ให้ปิด EOS Utility / Webcam Utility / โปรแกรม import รูปทั้งหมด แล้วลองใหม่");
@@ -402,7 +402,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             _cameraRef,
             0u,
             0);
-        if (commandError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+        if (commandError != CanonEdsdkNative.EDS_ERR_OK)
         {
             ClearPendingCapture();
             return new CaptureResult(false, string.Empty, $"EdsSendCommand TakePicture failed: 0x{commandError:X8}");
@@ -481,7 +481,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                 0,
                 sizeof(uint),
                 ref saveToCamera);
-            if (setSaveError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (setSaveError != CanonEdsdkNative.EDS_ERR_OK)
             {
                 ClearPendingVideo();
                 return new VideoCaptureResult(
@@ -502,7 +502,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             // Only one retry is made, after live view output is moved off the PC and a 250 ms
             // wait. Live view is not turned back on here; RestoreStillCaptureMode does that in the
             // finally block.
-            if (startError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (startError != CanonEdsdkNative.EDS_ERR_OK)
             {
                 // If the record start is rejected, stop streaming live view to
                 // the PC and retry the record-start command once before failing.
@@ -516,7 +516,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                     ref startVideoRecording);
             }
 
-            if (startError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (startError != CanonEdsdkNative.EDS_ERR_OK)
             {
                 ClearPendingVideo();
                 return new VideoCaptureResult(
@@ -659,7 +659,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             {
                 if (TryDownloadVideoItem(itemRef))
                 {
-                    return (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK;
+                    return CanonEdsdkNative.EDS_ERR_OK;
                 }
             }
         }
@@ -669,7 +669,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         if (eventId == 0x208u && itemRef != nint.Zero)
         {
             DownloadCapturedItem(itemRef);
-            return (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK;
+            return CanonEdsdkNative.EDS_ERR_OK;
         }
 
         // Any other item event is released without further use.
@@ -678,7 +678,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             CanonEdsdkNative.EdsRelease(itemRef);
         }
 
-        return (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK;
+        return CanonEdsdkNative.EDS_ERR_OK;
     }
 
     /// <summary>
@@ -735,7 +735,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         errorMessage = string.Empty;
         // A size of 0 creates a stream that the EVF download fills.
         uint streamResult = CanonEdsdkNative.EdsCreateMemoryStream(0, out nint stream);
-        if (streamResult != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+        if (streamResult != CanonEdsdkNative.EDS_ERR_OK)
         {
             errorMessage = EdsdkError.Step("EdsCreateMemoryStream", streamResult);
             return null;
@@ -744,7 +744,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         try
         {
             uint evfImageResult = CanonEdsdkNative.EdsCreateEvfImageRef(stream, out nint evfImage);
-            if (evfImageResult != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (evfImageResult != CanonEdsdkNative.EDS_ERR_OK)
             {
                 errorMessage = EdsdkError.Step("EdsCreateEvfImageRef", evfImageResult);
                 return null;
@@ -753,7 +753,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             try
             {
                 uint downloadResult = CanonEdsdkNative.EdsDownloadEvfImage(_cameraRef, evfImage);
-                if (downloadResult != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                if (downloadResult != CanonEdsdkNative.EDS_ERR_OK)
                 {
                     errorMessage = EdsdkError.Step("EdsDownloadEvfImage", downloadResult);
                     return null;
@@ -762,14 +762,14 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                 uint lengthResult = CanonEdsdkNative.EdsGetLength(stream, out ulong length);
                 // A length of 0 or one above int.MaxValue is rejected, because the managed copy
                 // uses an int sized array.
-                if (lengthResult != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK || length == 0 || length > int.MaxValue)
+                if (lengthResult != CanonEdsdkNative.EDS_ERR_OK || length == 0 || length > int.MaxValue)
                 {
                     errorMessage = EdsdkError.Step("EdsGetLength", lengthResult);
                     return null;
                 }
 
                 uint pointerResult = CanonEdsdkNative.EdsGetPointer(stream, out nint ptr);
-                if (pointerResult != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK || ptr == nint.Zero)
+                if (pointerResult != CanonEdsdkNative.EDS_ERR_OK || ptr == nint.Zero)
                 {
                     errorMessage = EdsdkError.Step("EdsGetPointer", pointerResult);
                     return null;
@@ -822,7 +822,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             uint itemInfoError = CanonEdsdkNative.EdsGetDirectoryItemInfo(
                 itemRef,
                 out CanonEdsdkNative.EdsDirectoryItemInfo itemInfo);
-            if (itemInfoError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (itemInfoError != CanonEdsdkNative.EDS_ERR_OK)
             {
                 pending.TrySetResult(new CaptureResult(false, string.Empty, $"EdsGetDirectoryItemInfo failed: 0x{itemInfoError:X8}"));
                 return;
@@ -841,7 +841,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             string outputPath = Path.Combine(outputDirectory, fileName);
 
             uint streamError = CanonEdsdkNative.EdsCreateMemoryStream(itemInfo.Size, out nint stream);
-            if (streamError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (streamError != CanonEdsdkNative.EDS_ERR_OK)
             {
                 pending.TrySetResult(new CaptureResult(false, string.Empty, $"EdsCreateMemoryStream failed: 0x{streamError:X8}"));
                 return;
@@ -851,18 +851,18 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             try
             {
                 downloadError = CanonEdsdkNative.EdsDownload(itemRef, itemInfo.Size, stream);
-                if (downloadError == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                if (downloadError == CanonEdsdkNative.EDS_ERR_OK)
                 {
                     downloadError = CanonEdsdkNative.EdsDownloadComplete(itemRef);
                 }
 
-                if (downloadError == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                if (downloadError == CanonEdsdkNative.EDS_ERR_OK)
                 {
                     downloadError = CanonEdsdkNative.EdsGetLength(stream, out ulong dataLength);
-                    if (downloadError == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                    if (downloadError == CanonEdsdkNative.EDS_ERR_OK)
                     {
                         downloadError = CanonEdsdkNative.EdsGetPointer(stream, out nint dataPointer);
-                        if (downloadError == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK && dataPointer != nint.Zero)
+                        if (downloadError == CanonEdsdkNative.EDS_ERR_OK && dataPointer != nint.Zero)
                         {
                             byte[] bytes = new byte[(int)dataLength];
                             Marshal.Copy(dataPointer, bytes, 0, bytes.Length);
@@ -879,7 +879,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             // Any failed step from download through pointer leaves downloadError nonzero and
             // reports failure. A null pointer with an OK code writes no file but still reports
             // success.
-            if (downloadError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (downloadError != CanonEdsdkNative.EDS_ERR_OK)
             {
                 pending.TrySetResult(new CaptureResult(false, string.Empty, $"EdsDownload failed: 0x{downloadError:X8}"));
                 return;
@@ -927,7 +927,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
 
             // Folders and items without info are passed back unreleased, so the caller can handle
             // them.
-            if (itemInfoError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK || itemInfo.IsFolder != 0)
+            if (itemInfoError != CanonEdsdkNative.EDS_ERR_OK || itemInfo.IsFolder != 0)
             {
                 return false;
             }
@@ -963,7 +963,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             }
 
             uint streamError = CanonEdsdkNative.EdsCreateMemoryStream(itemInfo.Size, out nint stream);
-            if (streamError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (streamError != CanonEdsdkNative.EDS_ERR_OK)
             {
                 pending.TrySetResult(new VideoCaptureResult(
                     false,
@@ -978,15 +978,15 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             try
             {
                 downloadError = CanonEdsdkNative.EdsDownload(itemRef, itemInfo.Size, stream);
-                if (downloadError == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                if (downloadError == CanonEdsdkNative.EDS_ERR_OK)
                 {
                     downloadError = CanonEdsdkNative.EdsDownloadComplete(itemRef);
                 }
 
-                if (downloadError == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                if (downloadError == CanonEdsdkNative.EDS_ERR_OK)
                 {
                     downloadError = CanonEdsdkNative.EdsGetLength(stream, out ulong dataLength);
-                    if (downloadError == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+                    if (downloadError == CanonEdsdkNative.EDS_ERR_OK)
                     {
                         // The downloaded length is checked again before the int cast used for the
                         // array size.
@@ -1002,7 +1002,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                         }
 
                         downloadError = CanonEdsdkNative.EdsGetPointer(stream, out nint dataPointer);
-                        if (downloadError == (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK && dataPointer != nint.Zero)
+                        if (downloadError == CanonEdsdkNative.EDS_ERR_OK && dataPointer != nint.Zero)
                         {
                             byte[] bytes = new byte[(int)dataLength];
                             Marshal.Copy(dataPointer, bytes, 0, bytes.Length);
@@ -1016,7 +1016,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                 CanonEdsdkNative.EdsRelease(stream);
             }
 
-            if (downloadError != (uint)CanonEdsdkNative.EdsError.EDS_ERR_OK)
+            if (downloadError != CanonEdsdkNative.EDS_ERR_OK)
             {
                 pending.TrySetResult(new VideoCaptureResult(
                     false,
