@@ -114,7 +114,7 @@ internal static class CanonEdsdkNative
     public const uint kEdsAccess_ReadWrite = 0x00000002;
     public const uint kEdsPropID_SaveTo = 0x0000000B;
     public const uint kEdsPropID_Record = 0x00000510;
-    public const uint kEdsPropID_Evf_OutputDevice = 0x0000500;
+    public const uint kEdsPropID_Evf_OutputDevice = 0x00000500;
     public const uint kEdsPropID_Evf_Mode = 0x00000501;
     public const uint kEdsSaveTo_Camera = 1;
     public const uint kEdsSaveTo_Host = 2;

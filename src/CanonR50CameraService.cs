@@ -274,7 +274,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                 _objectEventHandler = HandleObjectEvent;
                 error = CanonEdsdkNative.EdsSetObjectEventHandler(
                     _cameraRef,
-                    0x200u,
+                    CanonEdsdkNative.kEdsObjectEvent_All,
                     _objectEventHandler,
                     nint.Zero);
                 details.AppendLine(EdsdkError.Step("EdsSetObjectEventHandler", error));
@@ -282,10 +282,10 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                 // SaveTo is set to host so a still capture is delivered to this process as an
                 // object event, and not written only to the card. RestoreStillCaptureMode writes
                 // the same value after a video.
-                uint saveToHost = 2;
+                uint saveToHost = CanonEdsdkNative.kEdsSaveTo_Host;
                 error = CanonEdsdkNative.EdsSetPropertyData(
                     _cameraRef,
-                    0x0Bu,
+                    CanonEdsdkNative.kEdsPropID_SaveTo,
                     0,
                     sizeof(uint),
                     ref saveToHost);
@@ -400,7 +400,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         // during any later EdsGetEvent call.
         uint commandError = CanonEdsdkNative.EdsSendCommand(
             _cameraRef,
-            0u,
+            CanonEdsdkNative.kEdsCameraCommand_TakePicture,
             0);
         if (commandError != CanonEdsdkNative.EDS_ERR_OK)
         {
@@ -474,10 +474,10 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         {
             // Movies are recorded to the camera card, so switch SaveTo to Camera
             // while recording and download the file afterwards.
-            uint saveToCamera = 1; // EdsSaveTo.kEdsSaveTo_Camera
+            uint saveToCamera = CanonEdsdkNative.kEdsSaveTo_Camera;
             uint setSaveError = CanonEdsdkNative.EdsSetPropertyData(
                 _cameraRef,
-                0x0Bu,
+                CanonEdsdkNative.kEdsPropID_SaveTo,
                 0,
                 sizeof(uint),
                 ref saveToCamera);
@@ -491,10 +491,10 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                     string.Empty);
             }
 
-            uint startVideoRecording = 4;
+            uint startVideoRecording = CanonEdsdkNative.kEdsRecord_Start;
             uint startError = CanonEdsdkNative.EdsSetPropertyData(
                 _cameraRef,
-                0x510u,
+                CanonEdsdkNative.kEdsPropID_Record,
                 0,
                 sizeof(uint),
                 ref startVideoRecording);
@@ -510,7 +510,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
                 await Task.Delay(250, cancellationToken);
                 startError = CanonEdsdkNative.EdsSetPropertyData(
                     _cameraRef,
-                    0x510u,
+                    CanonEdsdkNative.kEdsPropID_Record,
                     0,
                     sizeof(uint),
                     ref startVideoRecording);
@@ -560,10 +560,10 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
             // recording after an accepted start.
             if (recordingStarted && _cameraRef != nint.Zero)
             {
-                uint stopVideoRecording = 0;
+                uint stopVideoRecording = CanonEdsdkNative.kEdsRecord_Stop;
                 CanonEdsdkNative.EdsSetPropertyData(
                     _cameraRef,
-                    0x510u,
+                    CanonEdsdkNative.kEdsPropID_Record,
                     0,
                     sizeof(uint),
                     ref stopVideoRecording);
@@ -654,8 +654,8 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
     {
         if (itemRef != nint.Zero && HasPendingVideo())
         {
-            if (eventId == 0x204u ||
-                eventId == 0x208u)
+            if (eventId == CanonEdsdkNative.kEdsObjectEvent_DirItemCreated ||
+                eventId == CanonEdsdkNative.kEdsObjectEvent_DirItemRequestTransfer)
             {
                 if (TryDownloadVideoItem(itemRef))
                 {
@@ -666,7 +666,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
 
         // A still item is handed to DownloadCapturedItem, which releases it even when no capture
         // is pending.
-        if (eventId == 0x208u && itemRef != nint.Zero)
+        if (eventId == CanonEdsdkNative.kEdsObjectEvent_DirItemRequestTransfer && itemRef != nint.Zero)
         {
             DownloadCapturedItem(itemRef);
             return CanonEdsdkNative.EDS_ERR_OK;
@@ -690,16 +690,16 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         uint evfModeOn = 1;
         uint result = CanonEdsdkNative.EdsSetPropertyData(
             _cameraRef,
-            0x501u,
+            CanonEdsdkNative.kEdsPropID_Evf_Mode,
             0,
             sizeof(uint),
             ref evfModeOn);
         details.AppendLine(EdsdkError.Step("EdsSetPropertyData EVF mode", result));
 
-        uint evfOutputPc = 2;
+        uint evfOutputPc = CanonEdsdkNative.kEdsEvfOutputDevice_PC;
         result = CanonEdsdkNative.EdsSetPropertyData(
             _cameraRef,
-            0x500u,
+            CanonEdsdkNative.kEdsPropID_Evf_OutputDevice,
             0,
             sizeof(uint),
             ref evfOutputPc);
@@ -714,10 +714,10 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
     {
         try
         {
-            uint outputTft = 1;
+            uint outputTft = CanonEdsdkNative.kEdsEvfOutputDevice_TFT;
             CanonEdsdkNative.EdsSetPropertyData(
                 _cameraRef,
-                0x500u,
+                CanonEdsdkNative.kEdsPropID_Evf_OutputDevice,
                 0,
                 sizeof(uint),
                 ref outputTft);
@@ -1084,10 +1084,10 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
 
         try
         {
-            uint saveToHost = 2; // EdsSaveTo.kEdsSaveTo_Host
+            uint saveToHost = CanonEdsdkNative.kEdsSaveTo_Host;
             CanonEdsdkNative.EdsSetPropertyData(
                 _cameraRef,
-                0x0Bu,
+                CanonEdsdkNative.kEdsPropID_SaveTo,
                 0,
                 sizeof(uint),
                 ref saveToHost);
