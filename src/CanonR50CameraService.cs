@@ -38,7 +38,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
     /// </summary>
     private static void PumpEdsdkMessages()
     {
-        try { CanonEdsdkNative.EdsGetEvent(); System.Windows.Forms.Application.DoEvents(); }
+        try { CanonEdsdkNative.EdsGetEvent(); Application.DoEvents(); }
         catch { }
     }
 
@@ -59,7 +59,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         // still changes, so the getter can report a setting the camera never received.
         set
         {
-            _tv       = value;
+            _tv = value;
             if (_sessionOpen && _cameraRef != nint.Zero)
             {
                 uint hex = MapTvToHex(value);
@@ -75,7 +75,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         // and the value maps to a nonzero code.
         set
         {
-            _av       = value;
+            _av = value;
             if (_sessionOpen && _cameraRef != nint.Zero)
             {
                 uint hex = MapAvToHex(value);
@@ -91,7 +91,7 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         // and the value maps to a nonzero code.
         set
         {
-            _iso       = value;
+            _iso = value;
             if (_sessionOpen && _cameraRef != nint.Zero)
             {
                 uint hex = MapIsoToHex(value);
@@ -581,8 +581,8 @@ public sealed class CanonR50CameraService : ICameraService, IAsyncDisposable
         {
             // The transfer wait is max(60, 2 × duration + 30) seconds. For example, 10 s of video
             // waits 60 s, and 45 s of video waits 120 s.
-            DateTime recordingUntil = DateTime.UtcNow.AddSeconds(Math.Max(60, duration.TotalSeconds * 2 + 30));
-            while (!tcs.Task.IsCompleted && DateTime.UtcNow < recordingUntil)
+            DateTime transferUntil = DateTime.UtcNow.AddSeconds(Math.Max(60, duration.TotalSeconds * 2 + 30));
+            while (!tcs.Task.IsCompleted && DateTime.UtcNow < transferUntil)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 PumpEdsdkMessages();
