@@ -120,8 +120,8 @@ public class CameraTests
         Assert.Equal(new Size(320, 220), result.Preview!.Size);
 
         // With SaveTo=Camera the still stays on the card, so only the cancel ends the wait.
-        uint saveToCamera = 1;
-        CanonEdsdkNative.EdsSetPropertyData(StandInCamera(), 0x0B, 0, sizeof(uint), ref saveToCamera);
+        uint saveToCamera = CanonEdsdkNative.kEdsSaveTo_Camera;
+        CanonEdsdkNative.EdsSetPropertyData(StandInCamera(), CanonEdsdkNative.kEdsPropID_SaveTo, 0, sizeof(uint), ref saveToCamera);
         using CancellationTokenSource cancel = new(TimeSpan.FromMilliseconds(300));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => camera.CaptureAsync(folder, 4, cancel.Token));
     }
@@ -139,8 +139,8 @@ public class CameraTests
         Assert.Matches(@"^VIDEO-\d{8}-\d{6}-\d{3}\.MP4$", Path.GetFileName(result.FilePath));
         Assert.Equal(result.FilePath, result.RawFilePath);
         Assert.True(new FileInfo(result.FilePath).Length > 0);
-        Assert.Equal(2u, CameraProperty(0x0B));
-        Assert.Equal(2u, CameraProperty(0x500));
+        Assert.Equal(2u, CameraProperty(CanonEdsdkNative.kEdsPropID_SaveTo));
+        Assert.Equal(2u, CameraProperty(CanonEdsdkNative.kEdsPropID_Evf_OutputDevice));
 
         VideoCaptureResult refused = await camera.RecordVideoAsync(folder, TimeSpan.Zero, CancellationToken.None);
         Assert.False(refused.Success);
